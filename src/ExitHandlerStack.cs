@@ -1,0 +1,96 @@
+using System;
+using System.Collections;
+using System.Security;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+
+
+namespace ShutdownSupport
+{
+	internal class ExitHandlerStack : Stack
+	{
+		[SecuritySafeCritical]
+		internal void Register(EventHandler s)
+		{
+			bool flag = false;
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+				RuntimeHelpers.PrepareConstrainedRegions();
+				// flag becomes true only once the lock is held, so finally releases it only if
+				// taken.
+				Monitor.Enter(ExitHandlerStack.syncRoot, ref flag);
+				// Prepares the callback ahead of time so it can run inside the constrained region
+				// at shutdown.
+				RuntimeHelpers.PrepareDelegate(s);
+				this.Push(s);
+			}
+			finally
+			{
+				if (flag)
+				{
+					Monitor.Exit(ExitHandlerStack.syncRoot);
+				}
+			}
+		}
+
+
+		private static object syncRoot;
+
+		internal static ExitHandlerStack Instance;
+
+		[SecuritySafeCritical]
+		private ExitHandlerStack()
+		{
+			EventHandler s = new EventHandler(this.OnExit);
+			AppDomain.CurrentDomain.DomainUnload += s;
+			AppDomain.CurrentDomain.ProcessExit += s;
+		}
+
+		[SecurityCritical]
+		static ExitHandlerStack()
+		{
+			ExitHandlerStack.syncRoot = new object();
+			ExitHandlerStack.Instance = new ExitHandlerStack();
+		}
+
+		[PrePrepareMethod]
+		[SecurityCritical]
+		private void OnExit(object s, EventArgs t)
+		{
+			bool flag = false;
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+				RuntimeHelpers.PrepareConstrainedRegions();
+				Monitor.Enter(ExitHandlerStack.syncRoot, ref flag);
+				IEnumerator enumerator = this.GetEnumerator();
+				try
+				{
+					// Stack enumerates from the top, so callbacks run in reverse registration
+					// order: the last registered runs first.
+					while (enumerator.MoveNext())
+					{
+						(enumerator.Current as EventHandler).Invoke(s, t);
+					}
+				}
+				finally
+				{
+					IDisposable disposable = enumerator as IDisposable;
+					if (disposable != null)
+					{
+						disposable.Dispose();
+					}
+				}
+			}
+			finally
+			{
+				if (flag)
+				{
+					Monitor.Exit(ExitHandlerStack.syncRoot);
+				}
+			}
+		}
+	}
+}
