@@ -1,0 +1,15 @@
+using System;
+
+namespace ShutdownSupport
+{
+	internal static class Program
+	{
+		private static void Main(string[] args)
+		{
+			foreach (string arg in args)
+			{
+				ExitHandlerStack.Instance.Register((object s, EventArgs e) => Console.WriteLine(arg));
+			}
+		}
+	}
+}
