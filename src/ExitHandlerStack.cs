@@ -13,14 +13,14 @@ namespace ShutdownSupport
 		[SecuritySafeCritical]
 		internal void Register(EventHandler s)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				// flag becomes true only once the lock is held, so finally releases it only if
+				// lockTaken becomes true only once the lock is held, so finally releases it only if
 				// taken.
-				Monitor.Enter(ExitHandlerStack.syncRoot, ref flag);
+				Monitor.Enter(ExitHandlerStack.syncRoot, ref lockTaken);
 				// Prepares the callback ahead of time so it can run inside the constrained region
 				// at shutdown.
 				RuntimeHelpers.PrepareDelegate(s);
@@ -28,7 +28,7 @@ namespace ShutdownSupport
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ExitHandlerStack.syncRoot);
 				}
@@ -59,12 +59,12 @@ namespace ShutdownSupport
 		[SecurityCritical]
 		private void OnExit(object s, EventArgs t)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(ExitHandlerStack.syncRoot, ref flag);
+				Monitor.Enter(ExitHandlerStack.syncRoot, ref lockTaken);
 				IEnumerator enumerator = this.GetEnumerator();
 				try
 				{
@@ -86,7 +86,7 @@ namespace ShutdownSupport
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(ExitHandlerStack.syncRoot);
 				}
