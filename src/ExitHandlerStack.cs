@@ -11,7 +11,7 @@ namespace ShutdownSupport
 	internal class ExitHandlerStack : Stack
 	{
 		[SecuritySafeCritical]
-		internal void Register(EventHandler s)
+		internal void Register(EventHandler handler)
 		{
 			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -23,8 +23,8 @@ namespace ShutdownSupport
 				Monitor.Enter(ExitHandlerStack.syncRoot, ref lockTaken);
 				// Prepares the callback ahead of time so it can run inside the constrained region
 				// at shutdown.
-				RuntimeHelpers.PrepareDelegate(s);
-				this.Push(s);
+				RuntimeHelpers.PrepareDelegate(handler);
+				this.Push(handler);
 			}
 			finally
 			{
@@ -43,9 +43,9 @@ namespace ShutdownSupport
 		[SecuritySafeCritical]
 		private ExitHandlerStack()
 		{
-			EventHandler s = new EventHandler(this.OnExit);
-			AppDomain.CurrentDomain.DomainUnload += s;
-			AppDomain.CurrentDomain.ProcessExit += s;
+			EventHandler handler = new EventHandler(this.OnExit);
+			AppDomain.CurrentDomain.DomainUnload += handler;
+			AppDomain.CurrentDomain.ProcessExit += handler;
 		}
 
 		[SecurityCritical]
@@ -57,7 +57,7 @@ namespace ShutdownSupport
 
 		[PrePrepareMethod]
 		[SecurityCritical]
-		private void OnExit(object s, EventArgs t)
+		private void OnExit(object sender, EventArgs e)
 		{
 			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -72,7 +72,7 @@ namespace ShutdownSupport
 					// order: the last registered runs first.
 					while (enumerator.MoveNext())
 					{
-						(enumerator.Current as EventHandler).Invoke(s, t);
+						(enumerator.Current as EventHandler).Invoke(sender, e);
 					}
 				}
 				finally
