@@ -8,7 +8,7 @@ namespace ShutdownSupport
 		{
 			foreach (string arg in args)
 			{
-				ExitHandlerStack.Instance.Register((object s, EventArgs e) => Console.WriteLine(arg));
+				ExitHandlerStack.Instance.Register((object sender, EventArgs e) => Console.WriteLine(arg));
 			}
 		}
 	}

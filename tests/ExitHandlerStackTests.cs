@@ -31,8 +31,8 @@ namespace ShutdownSupport
 
 		private static void RegisterTwo()
 		{
-			ExitHandlerStack.Instance.Register((object s, EventArgs e) => ExitHandlerStackTests.Trace("1"));
-			ExitHandlerStack.Instance.Register((object s, EventArgs e) => ExitHandlerStackTests.Trace("2"));
+			ExitHandlerStack.Instance.Register((object sender, EventArgs e) => ExitHandlerStackTests.Trace("1"));
+			ExitHandlerStack.Instance.Register((object sender, EventArgs e) => ExitHandlerStackTests.Trace("2"));
 		}
 
 		private static void Trace(string mark)
